@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Xml;
 using Galvira.Crypto;
 using Galvira.EBICS;
+using Galvira.EBICS.Win32;
 
 namespace Galvira.EBICS
 {
@@ -80,6 +81,17 @@ namespace Galvira.EBICS
 	
 		private int m_nSuspendUpdateCount; // count of pending BeginUpdate() calls
 		private bool m_fUpdate; // true, if notification pending
+
+		#endregion
+
+		#region Constructors
+
+		public EbicsContact()
+		{
+			m_tContactGuid = Guid.NewGuid();
+			m_vParameters = new EbicsParameters();
+			m_vParameters.Changed += new EventHandler(Parameters_Changed);
+		}
 
 		#endregion
 
@@ -593,6 +605,11 @@ namespace Galvira.EBICS
 		}
 
 		public EbicsErrorClass Send(EbicsOrder aOrder, IEbicsSecurityMedium aSecurityMedium)
+		{
+			return Send(aOrder, aSecurityMedium, new EbicsTransport());
+		}
+
+		public EbicsErrorClass Send(EbicsOrder aOrder, IEbicsSecurityMedium aSecurityMedium, EbicsTransport aTransport)
 		{
 			if (aOrder == null || aSecurityMedium == null)
 				throw new ArgumentNullException();

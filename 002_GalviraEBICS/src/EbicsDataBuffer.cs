@@ -63,11 +63,8 @@ namespace Galvira.EBICS
 				// data shows; shrinking only moves the end marker.
 				if (value > m_nLength) {
 					_Ensure(value);
-					// The index here is absolute and ignores m_nOffset, so the zeroing matches the
-					// logical range only when the offset is 0.
 					for (int i = m_nLength ; i < value ; i++) {
-						Debug.Assert(m_vbBytes[i] == (byte) 0x00);
-						m_vbBytes[i] = 0x00;
+						m_vbBytes[m_nOffset + i] = 0x00;
 					}
 				}
 				m_nLength = value;

@@ -1,0 +1,8 @@
+namespace Galvira.Crypto
+{
+	public enum CryDigestAlgorithm
+	{
+		SHA256,
+		RIPEMD160
+	}
+}

@@ -1,0 +1,81 @@
+using System;
+using System.Collections;
+
+namespace Galvira.EBICS
+{
+	/// <summary>
+	/// One EBICS order: what is sent or fetched, and what the bank answered.
+	/// </summary>
+
+	public class EbicsOrder
+	{
+		private bool m_fUpload;
+		private string m_sOrderType;
+		private string m_sOrderAttribute;
+		private EbicsElement m_aOrderParams;
+		private EbicsDataBuffer m_aOrderData;
+		private ArrayList m_vOrderSignatures = new ArrayList();
+		private EbicsReturnCode m_aTechnicalReturnCode;
+		private EbicsReturnCode m_aBusinessReturnCode;
+
+		public bool Upload {
+			get { return m_fUpload; }
+			set { m_fUpload = value; }
+		}
+
+		public string OrderType {
+			get { return m_sOrderType; }
+			set { m_sOrderType = value; }
+		}
+
+		public string OrderAttribute {
+			get { return m_sOrderAttribute; }
+			set { m_sOrderAttribute = value; }
+		}
+
+		public EbicsElement OrderParams {
+			get { return m_aOrderParams; }
+			set { m_aOrderParams = value; }
+		}
+
+		/// <summary>
+		/// What an upload sends, or what a download received.
+		/// </summary>
+		public EbicsDataBuffer OrderData {
+			get { return m_aOrderData; }
+			set { m_aOrderData = value; }
+		}
+
+		public ArrayList OrderSignatures {
+			get { return m_vOrderSignatures; }
+		}
+
+		public EbicsReturnCode TechnicalReturnCode {
+			get { return m_aTechnicalReturnCode; }
+			internal set { m_aTechnicalReturnCode = value; }
+		}
+
+		public EbicsReturnCode BusinessReturnCode {
+			get { return m_aBusinessReturnCode; }
+			internal set { m_aBusinessReturnCode = value; }
+		}
+
+		/// <summary>
+		/// True when the bank answered both codes below Warning.
+		/// </summary>
+		public bool Success {
+			get {
+				return m_aTechnicalReturnCode != null && m_aTechnicalReturnCode.ErrorClass < EbicsErrorClass.Warning
+					&& m_aBusinessReturnCode != null && m_aBusinessReturnCode.ErrorClass < EbicsErrorClass.Warning;
+			}
+		}
+
+		/// <summary>
+		/// Sign OrderData with the contact's signature key on the medium.
+		/// </summary>
+		internal void Sign(EbicsContact aContact, IEbicsSecurityMedium aSecurityMedium)
+		{
+			throw new NotImplementedException("Keys and security media");
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Galvira.EBICS
+{
+	public enum EbicsSecurityMediumErrorCode
+	{
+		Success,
+		NotFound,
+		BadFormat,
+		WrongPassword
+	}
+}

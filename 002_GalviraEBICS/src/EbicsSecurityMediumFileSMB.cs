@@ -1,0 +1,6 @@
+namespace Galvira.EBICS
+{
+	public class EbicsSecurityMediumFileSMB : EbicsSecurityMediumFile
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Galvira.EBICS
+{
+	public enum EbicsSecurityMediumState
+	{
+		Released,
+		Selected,
+		Authenticated
+	}
+}

@@ -1,0 +1,6 @@
+namespace Galvira.EBICS.Win32
+{
+	public class EbicsTransport
+	{
+	}
+}
