@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Security.Cryptography;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,6 +14,32 @@ namespace Galvira.EBICS.Tests
 		{
 			// The default contact folder lives below XDG_CONFIG_HOME under Mono.
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
+		}
+
+		private static RSA g_aRSA;
+
+		/// <summary>
+		/// One RSA key for every test that needs a key but not a particular one.
+		/// </summary>
+		public static RSA RSA {
+			get {
+				if (g_aRSA == null) g_aRSA = EbicsPrivKey.Generate(EbicsSecurityCode.A005, 2048).RSA;
+				return g_aRSA;
+			}
+		}
+
+		public static EbicsContact NewContact(EbicsSecurityMediumType nType, string sSecurityMediumID)
+		{
+			EbicsContact aContact = new EbicsContact();
+			aContact.HostID = "EBICSBANK";
+			aContact.PartnerID = "PARTNER1";
+			aContact.UserID = "USER1";
+			aContact.SignatureVersion = EbicsSecurityCode.A005;
+			aContact.AuthenticationVersion = EbicsSecurityCode.X002;
+			aContact.EncryptionVersion = EbicsSecurityCode.E002;
+			aContact.SecurityMediumType = nType;
+			aContact.SecurityMediumID = sSecurityMediumID;
+			return aContact;
 		}
 
 		public static string NewFolder()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Galvira.Crypto;
 
 namespace Galvira.EBICS
 {
@@ -75,7 +76,13 @@ namespace Galvira.EBICS
 		/// </summary>
 		internal void Sign(EbicsContact aContact, IEbicsSecurityMedium aSecurityMedium)
 		{
-			throw new NotImplementedException("Keys and security media");
+			EbicsSecurityCode nVersion = aContact.SignatureVersion;
+			EbicsPrivKey aPrivKey = ((IEbicsSecurityMediumPrivKeys) aSecurityMedium).GetPrivKey(aContact, nVersion);
+			if (aPrivKey == null) throw new EbicsException("Signature key not found.");
+			// A004 hashes the data without CR, LF and Ctrl-Z with RIPEMD-160, A005 and A006 all of it with SHA-256.
+			CryDigest aDigest = (nVersion == EbicsSecurityCode.A004) ? new EbicsDigestFilter(CryDigestAlgorithm.RIPEMD160) : CryDigestFactory.Create(CryDigestAlgorithm.SHA256);
+			byte[] vbSignature = aPrivKey.Sign(m_aOrderData.ComputeDigest(aDigest).ToArray());
+			m_vOrderSignatures.Add(new EbicsOrderSignature(nVersion, vbSignature, aContact.PartnerID, aContact.UserID));
 		}
 	}
 }
