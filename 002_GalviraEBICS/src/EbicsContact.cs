@@ -646,6 +646,7 @@ namespace Galvira.EBICS
 			}
 
 			EbicsTransaction aTransaction = new EbicsTransaction(this, aOrder, aSecurityMedium);
+			aTransaction.Transport = aTransport;
 			return aTransaction.Execute();
 		}
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.IO;
+using System.Xml;
 using Galvira.Crypto;
 
 namespace Galvira.EBICS
@@ -69,6 +71,16 @@ namespace Galvira.EBICS
 				return m_aTechnicalReturnCode != null && m_aTechnicalReturnCode.ErrorClass < EbicsErrorClass.Warning
 					&& m_aBusinessReturnCode != null && m_aBusinessReturnCode.ErrorClass < EbicsErrorClass.Warning;
 			}
+		}
+
+		/// <summary>
+		/// Set OrderData to the document as UTF-8.
+		/// </summary>
+		internal void SetOrderData(XmlDocument xmlDocument)
+		{
+			MemoryStream aStream = new MemoryStream();
+			EbicsUtil.XmlToStream(xmlDocument, aStream);
+			m_aOrderData = new EbicsDataBuffer(aStream.ToArray());
 		}
 
 		/// <summary>
