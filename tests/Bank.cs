@@ -62,6 +62,19 @@ namespace Galvira.EBICS.Tests
 			return sFile;
 		}
 
+		private string m_sContact;
+
+		/// <summary>
+		/// The contact file of USER1 (A005, X002, E002), set up once by the example.
+		/// </summary>
+		public string Contact {
+			get {
+				string sOut;
+				if (m_sContact == null) m_sContact = SetUp("USER1", "H003 A005 X002 E002", out sOut);
+				return m_sContact;
+			}
+		}
+
 		public void Dispose()
 		{
 			m_aProcess.Kill();

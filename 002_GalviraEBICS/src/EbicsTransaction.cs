@@ -17,6 +17,8 @@ namespace Galvira.EBICS
 	{
 		private const string DSNAMESPACE = "http://www.w3.org/2000/09/xmldsig#";
 		private const string C14N = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
+		private const string SHA256 = "http://www.w3.org/2001/04/xmlenc#sha256";
+		private const int SEGMENTSIZE = 1024 * 1024;
 
 		private EbicsContact m_aContact;
 		private EbicsOrder m_aOrder;
@@ -69,11 +71,94 @@ namespace Galvira.EBICS
 				}
 				break;
 			default:
-				throw new NotImplementedException("Upload and download orders");
+				_NewRequest("ebicsRequest");
+				_AppendOrderDetails(true);
+				XmlElement xmlDigests = m_xmlRequest.CreateElement("BankPubKeyDigests", m_sNamespace);
+				m_xmlStatic.InsertBefore(xmlDigests, m_xmlStatic.LastChild);
+				_AppendDigest(xmlDigests, "Authentication", m_aContact.BankAuthenticationPubKey);
+				_AppendDigest(xmlDigests, "Encryption", m_aContact.BankEncryptionPubKey);
+				_Append(m_xmlMutable, "TransactionPhase", "Initialisation");
+				if (m_aOrder.Upload) _Upload();
+				else _Download();
+				break;
 			}
 			EbicsErrorClass nTechnical = m_aOrder.TechnicalReturnCode.ErrorClass;
 			EbicsErrorClass nBusiness = m_aOrder.BusinessReturnCode.ErrorClass;
 			return (nTechnical > nBusiness) ? nTechnical : nBusiness;
+		}
+
+		/// <summary>
+		/// Send the order data, encrypted for the bank, with its signatures; the segments follow
+		/// the initialisation.
+		/// </summary>
+		private void _Upload()
+		{
+			byte[] vbKey = new byte[16];
+			RandomNumberGenerator.Create().GetBytes(vbKey);
+			SymmetricAlgorithm aCipher = _Cipher(m_aContact.BankEncryptionPubKey.Version, vbKey);
+			byte[] vbData = _Encrypt(aCipher, m_aOrder.OrderData);
+			int nSegments = Math.Max(1, (vbData.Length + SEGMENTSIZE - 1) / SEGMENTSIZE);
+			_Append(m_xmlStatic, "NumSegments", XmlConvert.ToString(nSegments));
+			XmlElement xmlDataTransfer = _Append(m_xmlBody, "DataTransfer", null);
+			XmlElement xmlEncryptionInfo = _Append(xmlDataTransfer, "DataEncryptionInfo", null);
+			xmlEncryptionInfo.SetAttribute("authenticate", "true");
+			_AppendDigest(xmlEncryptionInfo, "EncryptionPubKeyDigest", m_aContact.BankEncryptionPubKey);
+			_Append(xmlEncryptionInfo, "TransactionKey", Convert.ToBase64String(m_aContact.BankEncryptionPubKey.Encrypt(vbKey)));
+			XmlDocument xmlSignatures = new XmlDocument();
+			xmlSignatures.AppendChild(xmlSignatures.CreateElement("UserSignatureData", EbicsOrderSignature.S001NAMESPACE));
+			foreach (EbicsOrderSignature aSignature in m_aOrder.OrderSignatures) {
+				xmlSignatures.DocumentElement.AppendChild(aSignature.BuildXml(xmlSignatures, m_aContact.Version));
+			}
+			MemoryStream aStream = new MemoryStream();
+			EbicsUtil.XmlToStream(xmlSignatures, aStream);
+			_Append(xmlDataTransfer, "SignatureData", Convert.ToBase64String(_Encrypt(aCipher, new EbicsDataBuffer(aStream.ToArray())))).SetAttribute("authenticate", "true");
+
+			XmlElement xmlResponse = _Exchange();
+			for (int i = 0 ; i < nSegments && xmlResponse != null ; i++) {
+				_NewTransfer(xmlResponse, "Transfer");
+				_Append(m_xmlMutable, "SegmentNumber", XmlConvert.ToString(i + 1)).SetAttribute("lastSegment", (i == nSegments - 1) ? "true" : "false");
+				_Append(_Append(m_xmlBody, "DataTransfer", null), "OrderData", Convert.ToBase64String(vbData, i * SEGMENTSIZE, Math.Min(SEGMENTSIZE, vbData.Length - i * SEGMENTSIZE)));
+				xmlResponse = _Exchange();
+			}
+		}
+
+		/// <summary>
+		/// Fetch every segment, the first with the initialisation's answer, decrypt the data into
+		/// OrderData and send the receipt.
+		/// </summary>
+		private void _Download()
+		{
+			XmlElement xmlResponse = _Exchange();
+			if (xmlResponse == null) return;
+			XmlElement xmlDataTransfer = xmlResponse["body", m_sNamespace]["DataTransfer", m_sNamespace];
+			int nSegments = XmlConvert.ToInt32(EbicsUtil.GetElement(xmlResponse["header", m_sNamespace]["static", m_sNamespace], "NumSegments", m_sNamespace));
+			EbicsDataBuffer aData = new EbicsDataBuffer();
+			for (int i = 1 ; xmlResponse != null ; i++) {
+				aData.AppendByteArray(Convert.FromBase64String(EbicsUtil.GetElement(xmlResponse["body", m_sNamespace]["DataTransfer", m_sNamespace], "OrderData", m_sNamespace)));
+				if (i == nSegments) {
+					m_aOrder.OrderData = _Decrypt(xmlDataTransfer, aData.ToArray());
+					_NewTransfer(xmlResponse, "Receipt");
+					XmlElement xmlReceipt = _Append(m_xmlBody, "TransferReceipt", null);
+					xmlReceipt.SetAttribute("authenticate", "true");
+					_Append(xmlReceipt, "ReceiptCode", "0");
+					_Exchange();
+					return;
+				}
+				_NewTransfer(xmlResponse, "Transfer");
+				_Append(m_xmlMutable, "SegmentNumber", XmlConvert.ToString(i + 1)).SetAttribute("lastSegment", (i + 1 == nSegments) ? "true" : "false");
+				xmlResponse = _Exchange();
+			}
+		}
+
+		/// <summary>
+		/// Start a request of a later phase of the transaction that xmlResponse answered.
+		/// </summary>
+		private void _NewTransfer(XmlElement xmlResponse, string sPhase)
+		{
+			string sTransactionID = xmlResponse["header", m_sNamespace]["static", m_sNamespace]["TransactionID", m_sNamespace].InnerText;
+			_NewRequest("ebicsRequest");
+			_Append(m_xmlStatic, "TransactionID", sTransactionID);
+			_Append(m_xmlMutable, "TransactionPhase", sPhase);
 		}
 
 		/// <summary>
@@ -128,6 +213,13 @@ namespace Galvira.EBICS
 			return xmlElement;
 		}
 
+		private void _AppendDigest(XmlElement xmlParent, string sName, EbicsPubKeyInfo aPubKey)
+		{
+			XmlElement xmlDigest = _Append(xmlParent, sName, Convert.ToBase64String(aPubKey.Digest));
+			xmlDigest.SetAttribute("Version", EbicsSecurity.CodeToString(aPubKey.Version));
+			xmlDigest.SetAttribute("Algorithm", SHA256);
+		}
+
 		/// <summary>
 		/// Send the request, signed unless it is unsecured, and keep the answer's return codes on the
 		/// order; a receipt answered 011000 keeps the earlier ones.
@@ -165,7 +257,7 @@ namespace Galvira.EBICS
 			XmlElement xmlReference = _Append(xmlSignedInfo, "ds:Reference", null);
 			xmlReference.SetAttribute("URI", "#xpointer(//*[@authenticate='true'])");
 			_Append(_Append(xmlReference, "ds:Transforms", null), "ds:Transform", null).SetAttribute("Algorithm", C14N);
-			_Append(xmlReference, "ds:DigestMethod", null).SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmlenc#sha256");
+			_Append(xmlReference, "ds:DigestMethod", null).SetAttribute("Algorithm", SHA256);
 			_Append(xmlReference, "ds:DigestValue", _SHA256(aAuthenticated).ToBase64());
 			EbicsDataBuffer aSignedInfo = new EbicsDataBuffer();
 			_Canonicalize(xmlSignedInfo, aSignedInfo);
@@ -222,6 +314,12 @@ namespace Galvira.EBICS
 				aData.AppendByteStream(aStream, 0);
 			}
 			return aData;
+		}
+
+		private static byte[] _Encrypt(SymmetricAlgorithm aCipher, EbicsDataBuffer aData)
+		{
+			byte[] vbCompressed = _Compress(aData);
+			return aCipher.CreateEncryptor().TransformFinalBlock(vbCompressed, 0, vbCompressed.Length);
 		}
 
 		/// <summary>

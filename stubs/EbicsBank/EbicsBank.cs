@@ -4,10 +4,14 @@
 // use Galvira.EBICS.
 //   mono EbicsBank.exe <folder> <prefix, e.g. http://127.0.0.1:18015/ebics/> <HostID>
 // folder/bank.xml holds its X002 and E002 keys, made at the first start; folder/users/ the users'
-// public keys from INI and HIA.
+// public keys from INI and HIA; folder/inbox/ the data of each upload whose signatures verified;
+// folder/outbox/<OrderType>[.ext] is what a download of that type gets, moved to outbox/sent/
+// after the receipt.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
@@ -47,6 +51,8 @@ namespace EbicsBank
 			g_sFolder = vsArgs[0];
 			g_sHostID = vsArgs[2];
 			Directory.CreateDirectory(Path.Combine(g_sFolder, "users"));
+			Directory.CreateDirectory(Path.Combine(g_sFolder, "inbox"));
+			Directory.CreateDirectory(Path.Combine(g_sFolder, "outbox", "sent"));
 			string sBankFile = Path.Combine(g_sFolder, "bank.xml");
 			if (!File.Exists(sBankFile)) {
 				File.WriteAllText(sBankFile, "<bank TimeStamp='" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) + "'><X002>" + _NewKey() + "</X002><E002>" + _NewKey() + "</E002></bank>");
@@ -112,8 +118,134 @@ namespace EbicsBank
 				_Append(_Child(g_xmlBody, "DataTransfer"), "OrderData", Convert.ToBase64String(vbEncrypted));
 				return _Finish("000000", "000000");
 			default:
-				throw new NotSupportedException(xmlRoot.LocalName);
+				_NewResponse("ebicsResponse");
+				return _Order(xmlRequest, xmlUser);
 			}
+		}
+
+		/// <summary>
+		/// One transaction of an order, from its initialisation to its last segment or receipt.
+		/// </summary>
+		class Transaction
+		{
+			public XmlDocument User;
+			public string OrderType;
+			public byte[] Key;
+			public byte[] SignatureData;
+			public MemoryStream Data = new MemoryStream();
+			public byte[] Download;
+			public string File;
+		}
+
+		static Dictionary<string, Transaction> g_vTransactions = new Dictionary<string, Transaction>();
+
+		static XmlDocument _Order(XmlDocument xmlRequest, XmlDocument xmlUser)
+		{
+			XmlElement xmlRoot = xmlRequest.DocumentElement;
+			XmlElement xmlStatic = _Child(_Child(xmlRoot, "header"), "static");
+			XmlElement xmlMutable = _Child(_Child(xmlRoot, "header"), "mutable");
+			XmlElement xmlDataTransfer = _Child(_Child(xmlRoot, "body"), "DataTransfer");
+			g_sPhase = _Text(xmlMutable, "TransactionPhase");
+			_Append(g_xmlMutable, "TransactionPhase", g_sPhase);
+			Transaction aTransaction;
+			string sTransactionID = _Text(xmlStatic, "TransactionID");
+			if (sTransactionID == null) {
+				string sCode = _CheckUser(xmlRequest, xmlUser);
+				if (sCode != null) return _Finish(sCode, "000000");
+				foreach (string sKey in new string[] { "Authentication X002", "Encryption E002" }) {
+					if (_Text(_Child(xmlStatic, "BankPubKeyDigests"), sKey.Split(' ')[0]) != Convert.ToBase64String(_Digest(DotNetUtilities.GetRsaPublicKey(_BankKey(sKey.Split(' ')[1])))))
+						return _Finish("091008", "000000");
+				}
+				byte[] vbID = new byte[16];
+				new SecureRandom().NextBytes(vbID);
+				sTransactionID = BitConverter.ToString(vbID).Replace("-", "");
+				aTransaction = new Transaction();
+				aTransaction.User = xmlUser;
+				aTransaction.OrderType = g_sOrderType;
+				_Append(g_xmlStatic, "TransactionID", sTransactionID);
+				if (xmlDataTransfer != null) {
+					// Upload: the transaction key opens with the bank's encryption key
+					Pkcs1Encoding aRSA = new Pkcs1Encoding(new RsaEngine());
+					aRSA.Init(false, DotNetUtilities.GetRsaKeyPair(_BankKey("E002")).Private);
+					byte[] vbKey = Convert.FromBase64String(_Text(xmlDataTransfer, "TransactionKey"));
+					aTransaction.Key = aRSA.ProcessBlock(vbKey, 0, vbKey.Length);
+					aTransaction.SignatureData = Convert.FromBase64String(_Text(xmlDataTransfer, "SignatureData"));
+				}
+				else {
+					// Download: the first file of that order type in the outbox, encrypted for the user
+					string[] vsFiles = Directory.GetFiles(Path.Combine(g_sFolder, "outbox"), g_sOrderType + "*");
+					if (vsFiles.Length == 0) return _Finish("000000", "090005");
+					Array.Sort(vsFiles);
+					aTransaction.File = vsFiles[0];
+					aTransaction.Download = _Encrypt(xmlUser, File.ReadAllBytes(aTransaction.File));
+					_Append(g_xmlStatic, "NumSegments", ((aTransaction.Download.Length + SEGMENTSIZE - 1) / SEGMENTSIZE).ToString());
+					_Segment(aTransaction, 1);
+				}
+				g_vTransactions[sTransactionID] = aTransaction;
+				return _Finish("000000", "000000");
+			}
+
+			aTransaction = g_vTransactions[sTransactionID];
+			g_sOrderType = aTransaction.OrderType;
+			_Append(g_xmlStatic, "TransactionID", sTransactionID);
+			if (!_Authentic(xmlRequest, _PublicKey(_UserKey(aTransaction.User, "AuthenticationPubKeyInfo")))) return _Finish("061001", "000000");
+			if (g_sPhase == "Receipt") {
+				if (_Text(xmlRoot, "ReceiptCode") != "0") return _Finish("000000", "000000");
+				File.Move(aTransaction.File, Path.Combine(g_sFolder, "outbox", "sent", Path.GetFileName(aTransaction.File)));
+				return _Finish("011000", "000000");
+			}
+			if (aTransaction.Download != null) {
+				_Segment(aTransaction, int.Parse(_Text(xmlMutable, "SegmentNumber")));
+				return _Finish("000000", "000000");
+			}
+			byte[] vbSegment = Convert.FromBase64String(_Text(xmlDataTransfer, "OrderData"));
+			aTransaction.Data.Write(vbSegment, 0, vbSegment.Length);
+			if (xmlMutable.GetElementsByTagName("SegmentNumber", g_sNamespace)[0].Attributes["lastSegment"].Value != "true") return _Finish("000000", "000000");
+			byte[] vbData = _Inflate(_Cipher("E002", aTransaction.Key, false, aTransaction.Data.ToArray()));
+			if (!_Verified(aTransaction.User, _Inflate(_Cipher("E002", aTransaction.Key, false, aTransaction.SignatureData)), vbData)) return _Finish("000000", "091301");
+			string sInbox = Path.Combine(g_sFolder, "inbox");
+			File.WriteAllBytes(Path.Combine(sInbox, g_sOrderType + "-" + (Directory.GetFiles(sInbox).Length + 1) + ".dat"), vbData);
+			return _Finish("000000", "000000");
+		}
+
+		const int SEGMENTSIZE = 1024 * 1024;
+
+		/// <summary>
+		/// Segment n (from 1) of a download into the answer.
+		/// </summary>
+		static void _Segment(Transaction aTransaction, int n)
+		{
+			int nOffset = (n - 1) * SEGMENTSIZE;
+			XmlElement xmlSegment = _Append(g_xmlMutable, "SegmentNumber", n.ToString());
+			xmlSegment.SetAttribute("lastSegment", (nOffset + SEGMENTSIZE >= aTransaction.Download.Length) ? "true" : "false");
+			XmlElement xmlDataTransfer = _Child(g_xmlBody, "DataTransfer");
+			if (xmlDataTransfer == null) xmlDataTransfer = _Append(g_xmlBody, "DataTransfer", null);
+			_Append(xmlDataTransfer, "OrderData", Convert.ToBase64String(aTransaction.Download, nOffset, Math.Min(SEGMENTSIZE, aTransaction.Download.Length - nOffset)));
+		}
+
+		/// <summary>
+		/// Verify every order signature with the user's INI key: A004 ISO 9796-2 over the
+		/// RIPEMD-160 of the data without CR, LF and Ctrl-Z, A005 PKCS#1 and A006 PSS with SHA-256.
+		/// </summary>
+		static bool _Verified(XmlDocument xmlUser, byte[] vbSignatureData, byte[] vbData)
+		{
+			XmlElement xmlKey = _UserKey(xmlUser, "SignaturePubKeyInfo");
+			string sVersion = _Text(xmlKey, "SignatureVersion");
+			XmlNodeList vxmlSignatures = _Xml(vbSignatureData).DocumentElement.ChildNodes;
+			foreach (XmlElement xmlSignature in vxmlSignatures) {
+				ISigner aSigner;
+				byte[] vbSigned = vbData;
+				if (sVersion == "A004") {
+					aSigner = new Iso9796d2Signer(new RsaEngine(), new RipeMD160Digest(), true);
+					vbSigned = new RIPEMD160Managed().ComputeHash(vbData.Where(b => b != 0x0A && b != 0x0D && b != 0x1A).ToArray());
+				}
+				else if (sVersion == "A006") aSigner = new PssSigner(new RsaEngine(), new Sha256Digest(), 32);
+				else aSigner = new RsaDigestSigner(new Sha256Digest());
+				aSigner.Init(false, _PublicKey(xmlKey));
+				aSigner.BlockUpdate(vbSigned, 0, vbSigned.Length);
+				if (_Text(xmlSignature, "SignatureVersion") != sVersion || !aSigner.VerifySignature(Convert.FromBase64String(_Text(xmlSignature, "SignatureValue")))) return false;
+			}
+			return vxmlSignatures.Count > 0;
 		}
 
 		/// <summary>
