@@ -4,11 +4,17 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using Xunit;
 
 namespace Galvira.EBICS.Tests
 {
+	[CollectionDefinition("Bank")]
+	public class BankCollection : ICollectionFixture<Bank>
+	{
+	}
+
 	/// <summary>
-	/// EbicsBank started on a free loopback port with a new folder, for one test class.
+	/// EbicsBank started on a free loopback port with a new folder, for every test that needs it.
 	/// </summary>
 	public class Bank : IDisposable
 	{

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace Galvira.EBICS.Tests
 {
-	public class BankTests : IClassFixture<Bank>
+	[Collection("Bank")]
+	public class BankTests
 	{
 		private Bank m_aBank;
 

@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Galvira.EBICS.Tests
 {
-	public class OrderTests : IClassFixture<Bank>
+	[Collection("Bank")]
+	public class OrderTests
 	{
 		private Bank m_aBank;
 		private string sOut, sErr;
@@ -29,7 +30,7 @@ namespace Galvira.EBICS.Tests
 		[Theory]
 		[InlineData("CCT", "-contactfile", "USER1", "<Document/>")]
 		[InlineData("BIG", "-contactname", "USER1", null)]
-		[InlineData("A04", "-contactfile", "A004", "Zeile 1\r\nZeile 2\n\x1A")]
+		[InlineData("A04", "-contactfile", "CRLF", "Zeile 1\r\nZeile 2\n\x1A")]
 		public void UploadLandsInInbox(string sOrderType, string sContactOption, string sUserID, string sData)
 		{
 			string sContact = (sUserID == "USER1") ? m_aBank.Contact : m_aBank.SetUp(sUserID, "H003 A004 X002 E002", out sOut);
