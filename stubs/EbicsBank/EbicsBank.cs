@@ -112,9 +112,8 @@ namespace EbicsBank
 				_NewResponse("ebicsKeyManagementResponse");
 				string sCode = _CheckUser(xmlRequest, xmlUser);
 				if (sCode != null) return _Finish(sCode, "000000");
-				XmlDocument xmlKeys = _Xml(Encoding.UTF8.GetBytes("<HPBResponseOrderData xmlns='" + g_sNamespace + "'>"
+				byte[] vbEncrypted = _Encrypt(xmlUser, Encoding.UTF8.GetBytes("<HPBResponseOrderData xmlns='" + g_sNamespace + "'>"
 					+ _PubKeyInfo("Authentication", "X002") + _PubKeyInfo("Encryption", "E002") + "<HostID>" + g_sHostID + "</HostID></HPBResponseOrderData>"));
-				byte[] vbEncrypted = _Encrypt(xmlUser, Encoding.UTF8.GetBytes(xmlKeys.OuterXml));
 				_Append(_Child(g_xmlBody, "DataTransfer"), "OrderData", Convert.ToBase64String(vbEncrypted));
 				return _Finish("000000", "000000");
 			default:
