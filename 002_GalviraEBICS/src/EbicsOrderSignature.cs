@@ -7,7 +7,7 @@ namespace Galvira.EBICS
 	/// One signature of an order (OrderSignatureData in UserSignatureData).
 	/// </summary>
 
-	public class EbicsOrderSignature : EbicsElement
+	public class EbicsOrderSignature
 	{
 		internal const string S001NAMESPACE = "http://www.ebics.org/S001";
 
@@ -40,7 +40,7 @@ namespace Galvira.EBICS
 			get { return m_sUserID; }
 		}
 
-		public override XmlElement BuildXml(XmlDocument xmlDocument, EbicsVersion nVersion)
+		public XmlElement BuildXml(XmlDocument xmlDocument)
 		{
 			XmlElement xmlElement = xmlDocument.CreateElement("OrderSignatureData", S001NAMESPACE);
 			EbicsUtil.AppendElement(xmlElement, "SignatureVersion", S001NAMESPACE, EbicsSecurity.CodeToString(m_nVersion));
@@ -48,12 +48,6 @@ namespace Galvira.EBICS
 			EbicsUtil.AppendElement(xmlElement, "PartnerID", S001NAMESPACE, m_sPartnerID);
 			EbicsUtil.AppendElement(xmlElement, "UserID", S001NAMESPACE, m_sUserID);
 			return xmlElement;
-		}
-
-		public override void ParseXml(XmlElement xmlElement, EbicsVersion nVersion)
-		{
-			// Signatures are only sent, never received.
-			throw new NotSupportedException();
 		}
 	}
 }

@@ -107,7 +107,7 @@ namespace Galvira.EBICS
 			XmlDocument xmlSignatures = new XmlDocument();
 			xmlSignatures.AppendChild(xmlSignatures.CreateElement("UserSignatureData", EbicsOrderSignature.S001NAMESPACE));
 			foreach (EbicsOrderSignature aSignature in m_aOrder.OrderSignatures) {
-				xmlSignatures.DocumentElement.AppendChild(aSignature.BuildXml(xmlSignatures, m_aContact.Version));
+				xmlSignatures.DocumentElement.AppendChild(aSignature.BuildXml(xmlSignatures));
 			}
 			MemoryStream aStream = new MemoryStream();
 			EbicsUtil.XmlToStream(xmlSignatures, aStream);
