@@ -265,12 +265,13 @@ namespace Galvira.EBICS
 			_Append(xmlAuthSignature, "ds:SignatureValue", Convert.ToBase64String(vbSignature));
 		}
 
+		/// <summary>
+		/// Inclusive C14N of the element's subtree where it stands, with the namespaces in scope.
+		/// </summary>
 		private static void _Canonicalize(XmlElement xmlElement, EbicsDataBuffer aTarget)
 		{
-			XmlDocument xmlDocument = new XmlDocument();
-			xmlDocument.AppendChild(xmlDocument.ImportNode(xmlElement, true));
 			XmlDsigC14NTransform aTransform = new XmlDsigC14NTransform();
-			aTransform.LoadInput(xmlDocument);
+			aTransform.LoadInput(xmlElement.SelectNodes("descendant-or-self::node() | descendant-or-self::*/@* | descendant-or-self::*/namespace::*"));
 			aTarget.AppendByteStream((Stream) aTransform.GetOutput(typeof(Stream)), 0);
 		}
 

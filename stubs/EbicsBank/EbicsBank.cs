@@ -285,10 +285,8 @@ namespace EbicsBank
 
 		static void _Canonicalize(XmlElement xmlElement, Stream aTarget)
 		{
-			XmlDocument xmlDocument = new XmlDocument();
-			xmlDocument.AppendChild(xmlDocument.ImportNode(xmlElement, true));
 			XmlDsigC14NTransform aTransform = new XmlDsigC14NTransform();
-			aTransform.LoadInput(xmlDocument);
+			aTransform.LoadInput(xmlElement.SelectNodes("descendant-or-self::node() | descendant-or-self::*/@* | descendant-or-self::*/namespace::*"));
 			((Stream) aTransform.GetOutput(typeof(Stream))).CopyTo(aTarget);
 		}
 
