@@ -37,6 +37,7 @@ namespace Galvira.EBICS.Tests
 			ProcessStartInfo aStart = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sProgram) + " " + sArgs);
 			aStart.UseShellExecute = false;
 			aStart.RedirectStandardOutput = true;
+			aStart.RedirectStandardInput = true;
 			return Process.Start(aStart);
 		}
 

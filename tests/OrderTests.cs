@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using Xunit;
@@ -24,7 +26,8 @@ namespace Galvira.EBICS.Tests
 
 		private string _Inbox(string sOrderType)
 		{
-			return Directory.GetFiles(_Path("inbox"), sOrderType + "-*")[0];
+			// The newest: the bank numbers its inbox files in order
+			return Directory.GetFiles(_Path("inbox"), sOrderType + "-*").OrderBy(sFile => int.Parse(sFile.Split('-').Last().Split('.')[0])).Last();
 		}
 
 		[Theory]
@@ -57,6 +60,20 @@ namespace Galvira.EBICS.Tests
 			File.Copy(_Inbox("CON"), _Path("outbox/C53.xml"));
 			Assert.Equal(0, TestUtil.RunCmd("", out sOut, out sErr, "download", "-ordertype", "C53", "-conxml", _Path("c53.xml"), "-contactfile", m_aBank.Contact, "-pin", "secret"));
 			Assert.EndsWith(">B</Document>", File.ReadAllText(_Path("c53-2.xml")));
+		}
+
+		[Fact]
+		public void CmdAloneLoadsBouncyCastleFromItsResources()
+		{
+			string sDir = TestUtil.NewFolder();
+			foreach (string sFile in new string[] { "EbicsCmd.exe", "Galvira.EBICS.dll" }) {
+				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sFile), Path.Combine(sDir, sFile));
+			}
+			File.WriteAllText(_Path("alone.xml"), "<Document>alone</Document>");
+			Process aCmd = Bank.Start(Path.Combine(sDir, "EbicsCmd.exe"), "upload -ordertype CCT -orderdata " + _Path("alone.xml") + " -contactfile " + m_aBank.Contact + " -pin secret /debug");
+			aCmd.StandardInput.Close();
+			Assert.Contains("AssemblyResolver: erfolgreich", aCmd.StandardOutput.ReadToEnd());
+			Assert.Equal("<Document>alone</Document>", File.ReadAllText(_Inbox("CCT")));
 		}
 
 		[Fact]
