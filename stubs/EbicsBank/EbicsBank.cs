@@ -1,7 +1,6 @@
 // Stand-in for the bank's EBICS server, which can't be had here: a small HttpListener program on
-// this machine that answers the requests of EbicsTransaction as shared/DESIGN.md ("The protocol")
-// describes them. It has its own XML and crypto code (BouncyCastle, System.Security) and does not
-// use Galvira.EBICS.
+// this machine that answers the requests that EbicsTransaction of Galvira.EBICS sends. It has its
+// own XML and crypto code (BouncyCastle, System.Security) and does not use Galvira.EBICS.
 //   mono EbicsBank.exe <folder> <prefix, e.g. http://127.0.0.1:18015/ebics/> <HostID>
 // folder/bank.xml holds its X002 and E002 keys, made at the first start; folder/users/ the users'
 // public keys from INI and HIA; folder/inbox/ the data of each upload whose signatures verified;
