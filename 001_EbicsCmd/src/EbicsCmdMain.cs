@@ -45,7 +45,7 @@ namespace EbicsCmd
 				if (e.Name == null) return null;
 				AssemblyName an = new AssemblyName(e.Name);
 				string resource = "Galvira.EmbeddedAssemblies." + an.Name + ".dll";
-				if (debugLog) Console.WriteLine("AssemblyResolver: Versuche Assembly " + e.Name + "aus den Resourcen zu laden (" + resource + ")");
+				if (debugLog) Console.WriteLine("AssemblyResolver: Versuche Assembly " + e.Name + " aus den Resourcen zu laden (" + resource + ")");
 
 				Stream streamResource = typeof(EbicsCmdMain).Assembly.GetManifestResourceStream(resource);
 
