@@ -156,6 +156,11 @@ namespace Galvira.EBICS.Tests
 			aStandard = new EbicsStandardOrderParams();
 			aStandard.ParseXml(xmlElement, EbicsVersion.H003);
 			Assert.Equal(new DateTime(2026, 1, 31), aStandard.DateRange.DateRangeEnd);
+			xmlDocument.LoadXml("<StandardOrderParams xmlns=\"http://www.ebics.org/H003\"><DateRange><Start>2026-01-01</Start></DateRange></StandardOrderParams>");
+			Assert.Throws<EbicsException>(() => aStandard.ParseXml(xmlDocument.DocumentElement, EbicsVersion.H003));
+			xmlDocument.LoadXml("<StandardOrderParams xmlns=\"http://www.ebics.org/H003\"><DateRange/></StandardOrderParams>");
+			aStandard.ParseXml(xmlDocument.DocumentElement, EbicsVersion.H003);
+			Assert.Equal("<DateRange xmlns=\"http://www.ebics.org/H003\" />", aStandard.DateRange.BuildXml(xmlDocument, EbicsVersion.H003).OuterXml);
 
 			xmlDocument.LoadXml("<HVUOrderParams xmlns=\"http://www.ebics.org/H003\"><OrderTypes>CCT STA</OrderTypes></HVUOrderParams>");
 			EbicsHVListOrderParams aList = new EbicsHVListOrderParams("HVZOrderParams");

@@ -774,11 +774,23 @@ namespace Galvira.EBICS
 
 			// Get Keys
 			if (!(aSecMedium is IEbicsSecurityMediumPrivKeys))
+			{
+				aSecMedium.Release();
 				throw new EbicsException("Failed to obtain private keys.");
+			}
 
 			// Get password from user
 			EbicsPasswordForm aPasswordForm = new EbicsPasswordForm();
-			string sPassword = aPasswordForm.Authenticate(null, this, aSecMedium);
+			string sPassword;
+			try
+			{
+				sPassword = aPasswordForm.Authenticate(null, this, aSecMedium);
+			}
+			catch
+			{
+				aSecMedium.Release();
+				throw;
+			}
 			// A cancelled password dialog leaves the contact unchanged; the medium is released
 			// here because this early return is outside the try/finally below.
 			if (sPassword == null)
@@ -793,14 +805,19 @@ namespace Galvira.EBICS
 			try
 			{
 				EbicsSecurityMediumVoid aSecMediumX = new EbicsSecurityMediumVoid(this);
-				aSecMediumX.Create(null, sPassword);
-				// The keys are copied into a new Void medium that is protected by the same
-				// password the user just gave for the key file.
-				EbicsPrivKey.CopyPrivKeys(this, aSecMedium, aSecMediumX);
-
-				// The new medium is released before its SecurityMedium value is read, so that
-				// value has to stay readable after Release.
-				aSecMediumX.Release();
+				try
+				{
+					aSecMediumX.Create(null, sPassword);
+					// The keys are copied into a new Void medium that is protected by the same
+					// password the user just gave for the key file.
+					EbicsPrivKey.CopyPrivKeys(this, aSecMedium, aSecMediumX);
+				}
+				finally
+				{
+					// The new medium is released before its SecurityMedium value is read, so that
+					// value has to stay readable after Release.
+					aSecMediumX.Release();
+				}
 
 				// The fields are assigned directly, not through the setters, so the SecurityMedium
 				// digit check and the per-setter notifications are bypassed; the single _SetUpdate

@@ -101,10 +101,10 @@ namespace Galvira.EBICS
 		public EbicsDataBuffer(int nInitialCapacity)
 		{
 			if (nInitialCapacity < 0) throw new ArgumentOutOfRangeException();
-			// With a capacity of 0 no array is allocated, and the first append allocates through
+			// With a capacity of 0 the array is empty, and the first append allocates through
 			// _Realloc.
 			m_nCapacity = nInitialCapacity;
-			if (m_nCapacity > 0) m_vbBytes = new byte[m_nCapacity];
+			m_vbBytes = new byte[m_nCapacity];
 		}
 
 		public EbicsDataBuffer(byte[] vbBytes, int nOffset, int nLength)

@@ -18,8 +18,7 @@ namespace Galvira.EBICS
 		public DateTime DateRangeEnd {
 			get { return m_tDateRangeEnd; }
 			set {
-				// MaxValue is kept internally to mean an open end after parsing, so callers may
-				// not set it.
+				// MaxValue is no end date, so callers may not set it.
 				if (value == DateTime.MaxValue) throw new ArgumentOutOfRangeException("EbicsDateRange.DateRangeEnd");
 				m_tDateRangeEnd = value;
 			}
@@ -54,9 +53,8 @@ namespace Galvira.EBICS
 
 			string sEbicsNamespace = EbicsVersionConverter.GetEbicsNamespace(nVersion);
 			m_tDateRangeStart = DateTime.MinValue;
-			// When End is absent the range stays open-ended with MaxValue. Validation then fails
-			// if Start is also absent, since MinValue..MaxValue fails the check below.
-			m_tDateRangeEnd = DateTime.MaxValue;
+			// An absent bound stays MinValue, unset, so the check below takes both bounds or neither.
+			m_tDateRangeEnd = DateTime.MinValue;
 			XmlElement xmlDateRange = xmlElement;
 			if (xmlDateRange != null) {
 				string sStart = EbicsUtil.GetElement(xmlDateRange, "Start", sEbicsNamespace);
