@@ -220,80 +220,89 @@ namespace EbicsCmd
 					System.Diagnostics.Trace.Listeners.Add(listener);
 				}
 
-				// Create contact
-				EbicsContact contact = _GetContact(vsArgsDict);
-				if (contact == null)
+				try
 				{
-					return -1;
-				}
-
-				// Create security medium (sm)
-				IEbicsSecurityMedium sm = contact.CreateSecurityMedium();
-
-				if (!sm.Select(contact.SecurityMediumID))
-				{
-					Console.Error.WriteLine(
-						"Sicherheitsmedium nicht gefunden: " + EbicsSecurityMediumError.GetErrorText(
-							contact.SecurityMediumType,
-							contact.SecurityMediumID,
-							sm.LastError
-						)
-					);
-					// Every exit after the medium is created releases it.
-					sm.Release();
-					return -1;
-				}
-
-				bool bAuthOk;
-
-				// Without -pin the PIN must be entered on a class 2 card reader; other media fail
-				// here.
-				if (sPin == null)
-				{
-					// PIN secure input
-					IEbicsSecurityMediumClass2 smClass2 = sm as IEbicsSecurityMediumClass2;
-					if (smClass2 == null || !smClass2.IsClass2)
+					// Create contact
+					EbicsContact contact = _GetContact(vsArgsDict);
+					if (contact == null)
 					{
-						Console.Error.WriteLine("Sichere PIN-Eingabe nicht möglich!");
+						return -1;
+					}
+
+					// Create security medium (sm)
+					IEbicsSecurityMedium sm = contact.CreateSecurityMedium();
+
+					if (!sm.Select(contact.SecurityMediumID))
+					{
+						Console.Error.WriteLine(
+							"Sicherheitsmedium nicht gefunden: " + EbicsSecurityMediumError.GetErrorText(
+								contact.SecurityMediumType,
+								contact.SecurityMediumID,
+								sm.LastError
+							)
+						);
+						// Every exit after the medium is created releases it.
 						sm.Release();
 						return -1;
 					}
-					Console.Error.WriteLine("Bitte geben Sie jetzt die PIN am Chipkartenleser ein.");
-					bAuthOk = smClass2.AuthenticateSecure();
-				}
-				else
-				{
-					bAuthOk = sm.Authenticate(sPin);
-				}
 
-				if (!bAuthOk)
-				{
-					Console.Error.WriteLine(
-						"PIN-Fehler: " + EbicsSecurityMediumError.GetErrorText(
-							contact.SecurityMediumType,
-							contact.SecurityMediumID,
-							sm.LastError
-						)
-					);
-					sm.Release();
-					return -1;
+					bool bAuthOk;
+
+					// Without -pin the PIN must be entered on a class 2 card reader; other media fail
+					// here.
+					if (sPin == null)
+					{
+						// PIN secure input
+						IEbicsSecurityMediumClass2 smClass2 = sm as IEbicsSecurityMediumClass2;
+						if (smClass2 == null || !smClass2.IsClass2)
+						{
+							Console.Error.WriteLine("Sichere PIN-Eingabe nicht möglich!");
+							sm.Release();
+							return -1;
+						}
+						Console.Error.WriteLine("Bitte geben Sie jetzt die PIN am Chipkartenleser ein.");
+						bAuthOk = smClass2.AuthenticateSecure();
+					}
+					else
+					{
+						bAuthOk = sm.Authenticate(sPin);
+					}
+
+					if (!bAuthOk)
+					{
+						Console.Error.WriteLine(
+							"PIN-Fehler: " + EbicsSecurityMediumError.GetErrorText(
+								contact.SecurityMediumType,
+								contact.SecurityMediumID,
+								sm.LastError
+							)
+						);
+						sm.Release();
+						return -1;
+					}
+
+					// Send order
+					try
+					{
+						iResult = contact.Send(order, sm, new EbicsTransport());
+					}
+					finally
+					{
+						sm.Release();
+					}
 				}
-
-				// Send order
-				iResult = contact.Send(order, sm, new EbicsTransport());
-				// On an exception from Send the medium is not released and the trace listener
-				// stays attached.
-				sm.Release();
-
-				// Detach trace file
-				if (listener != null)
+				finally
 				{
-					System.Diagnostics.Trace.Flush();
-					// Detach listener
-					System.Diagnostics.Trace.Listeners.Remove(listener);
-					listener.Flush();
-					listener.Close();
-					listener = null;
+					// Detach trace file
+					if (listener != null)
+					{
+						System.Diagnostics.Trace.Flush();
+						// Detach listener
+						System.Diagnostics.Trace.Listeners.Remove(listener);
+						listener.Flush();
+						listener.Close();
+						listener = null;
+					}
 				}
 			}
 
