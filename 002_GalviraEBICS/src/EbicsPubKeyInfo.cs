@@ -16,7 +16,7 @@ namespace Galvira.EBICS
 
 	public class EbicsPubKeyInfo : EbicsElement
 	{
-		private const string DSNAMESPACE = "http://www.w3.org/2000/09/xmldsig#";
+		internal const string DSNAMESPACE = "http://www.w3.org/2000/09/xmldsig#";
 
 		private EbicsSecurityCode m_nVersion;
 		private byte[] m_vbModulus;

@@ -15,7 +15,6 @@ namespace Galvira.EBICS
 
 	public class EbicsTransaction
 	{
-		private const string DSNAMESPACE = "http://www.w3.org/2000/09/xmldsig#";
 		private const string C14N = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
 		private const string SHA256 = "http://www.w3.org/2001/04/xmlenc#sha256";
 		private const int SEGMENTSIZE = 1024 * 1024;
@@ -207,7 +206,7 @@ namespace Galvira.EBICS
 		/// </summary>
 		private XmlElement _Append(XmlElement xmlParent, string sName, string sValue)
 		{
-			XmlElement xmlElement = m_xmlRequest.CreateElement(sName, sName.StartsWith("ds:") ? DSNAMESPACE : m_sNamespace);
+			XmlElement xmlElement = m_xmlRequest.CreateElement(sName, sName.StartsWith("ds:") ? EbicsPubKeyInfo.DSNAMESPACE : m_sNamespace);
 			if (sValue != null) xmlElement.InnerText = sValue;
 			xmlParent.AppendChild(xmlElement);
 			return xmlElement;
