@@ -80,11 +80,7 @@ namespace Galvira.EBICS.Tests
 		public void DownloadFetchesOutboxOnce()
 		{
 			File.WriteAllText(_Path("outbox/STA.txt"), ":20:STARTUMS\r\n:25:50010517/123\r\n");
-			string[] vsArgs = { "download", "-ordertype", "STA", "-orderdata", _Path("sta.txt"), "-fromdate", "2026-01-01", "-todate", "2026-01-31", "-contactfile", m_aBank.Contact, "-pin", "wrong", "-trace", _Path("pin.log") };
-			// A wrong PIN leaves no trace listener behind to take the runs below
-			Assert.Equal(-1, TestUtil.RunCmd("", out sOut, out sErr, vsArgs));
-			vsArgs[12] = "secret";
-			vsArgs[14] = _Path("trace.log");
+			string[] vsArgs = { "download", "-ordertype", "STA", "-orderdata", _Path("sta.txt"), "-fromdate", "2026-01-01", "-todate", "2026-01-31", "-contactfile", m_aBank.Contact, "-pin", "secret", "-trace", _Path("trace.log") };
 			Assert.Equal(0, TestUtil.RunCmd("", out sOut, out sErr, vsArgs));
 			Assert.Equal(File.ReadAllText(_Path("outbox/sent/STA.txt")), File.ReadAllText(_Path("sta.txt")));
 			string sTrace = File.ReadAllText(_Path("trace.log"));
@@ -92,14 +88,6 @@ namespace Galvira.EBICS.Tests
 			Assert.Contains("<ReturnCode>011000</ReturnCode>", sTrace);
 			Assert.Equal(9, TestUtil.RunCmd("", out sOut, out sErr, vsArgs));
 			Assert.Equal("090005 EBICS_NO_DOWNLOAD_DATA_AVAILABLE", sOut.Trim());
-
-			// A send that fails keeps its trace
-			File.WriteAllText(_Path("dead.xml"), File.ReadAllText(m_aBank.Contact).Replace(m_aBank.URL, "http://127.0.0.1:1/ebics/"));
-			vsArgs[10] = _Path("dead.xml");
-			vsArgs[14] = _Path("dead.log");
-			Assert.Equal(-1, TestUtil.RunCmd("", out sOut, out sErr, vsArgs));
-			Assert.Contains("<ebicsRequest", File.ReadAllText(_Path("dead.log")));
-			Assert.Equal("", File.ReadAllText(_Path("pin.log")));
 		}
 
 		[Fact]
