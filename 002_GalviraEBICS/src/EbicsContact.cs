@@ -645,8 +645,7 @@ namespace Galvira.EBICS
 				_SetUpdate();
 			}
 
-			EbicsTransaction aTransaction = new EbicsTransaction(this, aOrder, aSecurityMedium);
-			aTransaction.Transport = aTransport;
+			EbicsTransaction aTransaction = new EbicsTransaction(this, aOrder, aSecurityMedium, aTransport);
 			return aTransaction.Execute();
 		}
 
