@@ -645,7 +645,8 @@ namespace Galvira.EBICS
 				_SetUpdate();
 			}
 
-			EbicsTransaction aTransaction = new EbicsTransaction(this, aOrder, aSecurityMedium, aTransport);
+			EbicsTransaction aTransaction = new EbicsTransaction(this, aOrder, aSecurityMedium);
+			aTransaction.Transport = aTransport;
 			return aTransaction.Execute();
 		}
 

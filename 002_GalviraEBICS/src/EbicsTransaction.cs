@@ -22,7 +22,7 @@ namespace Galvira.EBICS
 		private EbicsContact m_aContact;
 		private EbicsOrder m_aOrder;
 		private IEbicsSecurityMedium m_aSecurityMedium;
-		private EbicsTransport m_aTransport;
+		private EbicsTransport m_aTransport = new EbicsTransport();
 		private string m_sNamespace;
 
 		// The request being built
@@ -31,14 +31,18 @@ namespace Galvira.EBICS
 		private XmlElement m_xmlMutable;
 		private XmlElement m_xmlBody;
 
-		public EbicsTransaction(EbicsContact aContact, EbicsOrder aOrder, IEbicsSecurityMedium aSecurityMedium, EbicsTransport aTransport)
+		public EbicsTransaction(EbicsContact aContact, EbicsOrder aOrder, IEbicsSecurityMedium aSecurityMedium)
 		{
 			if (aContact == null || aOrder == null || aSecurityMedium == null) throw new ArgumentNullException();
 			m_aContact = aContact;
 			m_aOrder = aOrder;
 			m_aSecurityMedium = aSecurityMedium;
-			m_aTransport = aTransport;
 			m_sNamespace = EbicsVersionConverter.GetEbicsNamespace(aContact.Version);
+		}
+
+		public EbicsTransport Transport {
+			get { return m_aTransport; }
+			set { m_aTransport = value; }
 		}
 
 		/// <summary>
