@@ -323,12 +323,12 @@ namespace EbicsCmd
 					xmlcon.FromBuffer(buf, EbicsVersion.H000);
 
 					// Datei in Einzelteile aufspalten (sConXml ist der Dateiname)
-					string sExt = Path.ChangeExtension(sConXml, null);
-					string sExt2 = Path.GetExtension(sConXml);
+					string sBaseName = Path.ChangeExtension(sConXml, null);
+					string sExt = Path.GetExtension(sConXml);
 					int iNum = 1;
 					foreach (EbicsXmlContainerMessage msg in xmlcon)
 					{
-						string s = sExt + "-" + iNum.ToString() + sExt2;
+						string s = sBaseName + "-" + iNum.ToString() + sExt;
 						using (FileStream fs = File.Create(s))
 						{
 							XmlDocument doc = new XmlDocument();

@@ -804,25 +804,25 @@ namespace Galvira.EBICS
 			this.BeginUpdate();
 			try
 			{
-				EbicsSecurityMediumVoid aSecMediumX = new EbicsSecurityMediumVoid(this);
+				EbicsSecurityMediumVoid aVoidSecMedium = new EbicsSecurityMediumVoid(this);
 				try
 				{
-					aSecMediumX.Create(null, sPassword);
+					aVoidSecMedium.Create(null, sPassword);
 					// The keys are copied into a new Void medium that is protected by the same
 					// password the user just gave for the key file.
-					EbicsPrivKey.CopyPrivKeys(this, aSecMedium, aSecMediumX);
+					EbicsPrivKey.CopyPrivKeys(this, aSecMedium, aVoidSecMedium);
 				}
 				finally
 				{
 					// The new medium is released before its SecurityMedium value is read, so that
 					// value has to stay readable after Release.
-					aSecMediumX.Release();
+					aVoidSecMedium.Release();
 				}
 
 				// The fields are assigned directly, not through the setters, so the SecurityMedium
 				// digit check and the per-setter notifications are bypassed; the single _SetUpdate
 				// below stands for all of them.
-				m_sSecurityMedium = aSecMediumX.SecurityMedium;
+				m_sSecurityMedium = aVoidSecMedium.SecurityMedium;
 				m_nSecurityMediumType = EbicsSecurityMediumType.Void;
 				m_sSecurityMediumID = null;
 				m_sSecurityMediumAssemblyName = null;

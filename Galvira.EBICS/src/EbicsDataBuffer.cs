@@ -365,9 +365,9 @@ namespace Galvira.EBICS
 			return true;
 		}
 
-		public bool Compare(EbicsDataBuffer dBuffer)
+		public bool Compare(EbicsDataBuffer aBuffer)
 		{
-			return Compare(dBuffer.Bytes, dBuffer.Offset, dBuffer.Length);
+			return Compare(aBuffer.Bytes, aBuffer.Offset, aBuffer.Length);
 		}
 
 		/// <summary>
