@@ -182,7 +182,7 @@ namespace EbicsCmd
 			}
 
 
-			EbicsErrorClass iResult = (EbicsErrorClass)(-1);
+			EbicsErrorClass iResult = EbicsErrorClass.Undefined;
 
 			// With -fakefile nothing is sent: uploads write the prepared data to that file,
 			// downloads read their "received" data from it, and the result is reported as NoError

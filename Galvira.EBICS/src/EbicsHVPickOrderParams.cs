@@ -27,7 +27,7 @@ namespace Galvira.EBICS
 			set {
 				if (value != null) {
 					// PartnerID is optional, but when set it must be 1 to 35 characters long.
-					if (value == string.Empty || value.Length > 35) throw new ArgumentException("PartnerID");
+					if (value == string.Empty || value.Length > EbicsContact.MAXPARTNERIDLENGTH) throw new ArgumentException("PartnerID");
 				}
 				m_sPartnerID = value;
 			}
