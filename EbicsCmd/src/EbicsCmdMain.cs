@@ -170,8 +170,7 @@ namespace EbicsCmd
 				{
 					// Zusammengefügte Nachricht bilden
 					EbicsXmlContainer xmlcon = new EbicsXmlContainer(null, null);
-					string[] files = sConXml.Split(';');
-					foreach (string sFile in files)
+					foreach (string sFile in sConXml.Split(';'))
 					{
 						EbicsDataBuffer buf = new EbicsDataBuffer(File.ReadAllBytes(sFile));
 						xmlcon.AddMessage(buf, null, null);

@@ -1085,7 +1085,7 @@ namespace Galvira.EBICS
 			if (m_sHostURL != null)
 			{
 				XmlElement xmlHostURL = xmlDocument.CreateElement("HostURL");
-				xmlHostURL.InnerText = m_sHostURL.ToString(); 
+				xmlHostURL.InnerText = m_sHostURL; 
 				xmlTransportInfos.AppendChild(xmlHostURL);
 			}
 			// A timeout of 0 means "use the default", so it is left out of the XML; ParseXml then

@@ -207,8 +207,7 @@ namespace Galvira.EBICS
 		private string _GetFileName(EbicsContact aContact)
 		{
 			string sBaseName = aContact.ContactGuid.ToString();
-			string sFileName = Path.Combine(m_sContactsPath, sBaseName + m_sSuffix);
-			return sFileName;
+			return Path.Combine(m_sContactsPath, sBaseName + m_sSuffix);
 		}
 
 		#endregion

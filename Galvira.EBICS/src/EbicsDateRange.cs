@@ -55,13 +55,12 @@ namespace Galvira.EBICS
 			m_tDateRangeStart = DateTime.MinValue;
 			// An absent bound stays MinValue, unset, so the check below takes both bounds or neither.
 			m_tDateRangeEnd = DateTime.MinValue;
-			XmlElement xmlDateRange = xmlElement;
-			if (xmlDateRange != null) {
-				string sStart = EbicsUtil.GetElement(xmlDateRange, "Start", sEbicsNamespace);
+			if (xmlElement != null) {
+				string sStart = EbicsUtil.GetElement(xmlElement, "Start", sEbicsNamespace);
 				if (sStart != null) {
 					m_tDateRangeStart = XmlConvert.ToDateTime(sStart, "yyyy-MM-dd");
 				}
-				string sEnd = EbicsUtil.GetElement(xmlDateRange, "End", sEbicsNamespace);
+				string sEnd = EbicsUtil.GetElement(xmlElement, "End", sEbicsNamespace);
 				if (sEnd != null) {
 					m_tDateRangeEnd = XmlConvert.ToDateTime(sEnd, "yyyy-MM-dd");
 				}
